@@ -34,7 +34,10 @@ namespace PairToolLib.Tests
             {
                 Console.SetOut(console);
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", logType);
-                Directory.Delete(folder, true);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
             }
         }
     }
