@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Security.AccessControl;
@@ -117,6 +118,9 @@ namespace PairToolLib
                 }
             }
             catch (ObjectDisposedException)
+            {
+            }
+            catch (IOException)
             {
             }
         }
