@@ -19,41 +19,41 @@ namespace PairToolLib
 
         private static EventLogEntryType Level2EventLogType(LogLevel lvl)
         {
-            var tmp = EventLogEntryType.Information;
+            var type = EventLogEntryType.Information;
 
             switch (lvl)
             {
-                case (LogLevel.Info):
-                    tmp = EventLogEntryType.Information;
+                case LogLevel.Info:
+                    type = EventLogEntryType.Information;
                     break;
-                case (LogLevel.Warning):
-                    tmp = EventLogEntryType.Warning;
+                case LogLevel.Warning:
+                    type = EventLogEntryType.Warning;
                     break;
-                case (LogLevel.Error):
-                    tmp = EventLogEntryType.Error;
+                case LogLevel.Error:
+                    type = EventLogEntryType.Error;
                     break;
             }
 
-            return tmp;
+            return type;
 
         }
 
         private static string Level2String(LogLevel lvl)
         {
-            var tmp = "";
+            var prefix = "";
             switch (lvl)
             {
-                case (LogLevel.Warning):
-                    tmp = "Warning, ";
+                case LogLevel.Warning:
+                    prefix = "Warning, ";
                     break;
-                case (LogLevel.Error):
-                    tmp = "Error, ";
+                case LogLevel.Error:
+                    prefix = "Error, ";
                     break;
                 default:
                     break;
             }
 
-            return tmp;
+            return prefix;
         }
 
         public static void Init()
@@ -63,12 +63,9 @@ namespace PairToolLib
                 if (!EventLog.SourceExists(LOG_SOURCE))
                 {
                     EventLog.CreateEventSource(LOG_SOURCE, LOG_NAME);
-                    EventLogInitialized = true;
                 }
-                else
-                {
-                    EventLogInitialized = true;
-                }
+
+                EventLogInitialized = true;
             }
             catch (SecurityException e)
             {
@@ -78,19 +75,19 @@ namespace PairToolLib
 
         public static void WriteLine(LogLevel level, string str)
         {
-            string str2;
+            string line;
 
             if (EventLogInitialized)
             {
-                str2 = "Soft AP: " + str;
-                EventLog.WriteEntry(LOG_SOURCE, str2, Level2EventLogType(level));
+                line = "Soft AP: " + str;
+                EventLog.WriteEntry(LOG_SOURCE, line, Level2EventLogType(level));
             }
             else
             {
-                str2 = "Soft AP: " + Level2String(level) + str;
+                line = "Soft AP: " + Level2String(level) + str;
             }
 
-            System.Console.WriteLine(str2);
+            System.Console.WriteLine(line);
 
         }
 
