@@ -150,7 +150,7 @@ namespace PairToolLib
             }
         }
 
-        private void StartupTimer(object nsource, ElapsedEventArgs e)
+        private void StartupTimerElapsed(object sender, ElapsedEventArgs e)
         {
             SetDiscoveryInterval(GetSlowInterval());
         }
@@ -164,7 +164,7 @@ namespace PairToolLib
 
             startupTimer = new Timer();
             startupTimer.AutoReset = false;
-            startupTimer.Elapsed += new ElapsedEventHandler(this.StartupTimer);
+            startupTimer.Elapsed += new ElapsedEventHandler(this.StartupTimerElapsed);
         }
 
         public void Stop()
