@@ -58,8 +58,8 @@ namespace PairToolLib
                 {
                     Logger.WriteLine(Logger.LogLevel.Info, "New SSID and PASS command received");
 
-                    int iKv = str.IndexOf(SSIDKEY) + SSIDKEY.Length;
-                    ssid = str.Substring(iKv, str.IndexOf(PASSKEY) - iKv);
+                    int ssidStart = str.IndexOf(SSIDKEY) + SSIDKEY.Length;
+                    ssid = str.Substring(ssidStart, str.IndexOf(PASSKEY) - ssidStart);
                     pass = str.Substring(str.IndexOf(PASSKEY) + PASSKEY.Length);
 
                     string retStr = ap.SetCreds(ssid, pass);
@@ -94,16 +94,16 @@ namespace PairToolLib
                 {
                     Logger.WriteLine(Logger.LogLevel.Info, "Device IP received");
 
-                    var strips = str.Substring(str.IndexOf(":") + 1).Split('.');
+                    var ipParts = str.Substring(str.IndexOf(":") + 1).Split('.');
 
                     devIp = new Kvrlib.Address
                     {
-                        type = (Kvrlib.AddressType)Convert.ToInt32(strips[0])
+                        type = (Kvrlib.AddressType)Convert.ToInt32(ipParts[0])
                     };
 
-                    for (int i = 0; i < strips.Length - 1; i++)
+                    for (int i = 0; i < ipParts.Length - 1; i++)
                     {
-                        devIp.address[i] = Convert.ToByte(strips[i + 1]);
+                        devIp.address[i] = Convert.ToByte(ipParts[i + 1]);
                     }
 
                     ap.SetIp(devIp);
